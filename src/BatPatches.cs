@@ -43,7 +43,7 @@ namespace ElroZa
             }
         }
 
-        private static bool IsLocalCtrlHeld()
+        private static bool IsSacrificeKeyHeld()
         {
             return ElroZa.IsConfiguredKeyHeld(RuntimeConfig.SacrificeKey);
         }
@@ -81,7 +81,7 @@ namespace ElroZa
                     return;
                 }
 
-                if (!IsLocalCtrlHeld())
+                if (!IsSacrificeKeyHeld())
                 {
                     return;
                 }
