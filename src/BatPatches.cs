@@ -256,25 +256,25 @@ namespace ElroZa
                 BigNumber quota = gm.currentQuota;
                 // For example, a quota of 1000 at 15 gives 150 before rounding to two leading
                 // digits.
-                BigNumber musicReward = (quota * (double)(RuntimeConfig.MoneyPercentPerPart / 100f)).RoundByFirstNDigits(2);
+                BigNumber moneyReward = (quota * (double)(RuntimeConfig.MoneyPercentPerPart / 100f)).RoundByFirstNDigits(2);
                 BigNumber remainingToQuota = quota - money.balance;
 
                 // Capped so the balance never passes the quota. With quota 1000 and balance 900,
                 // the reward becomes 100.
-                if (musicReward > remainingToQuota)
+                if (moneyReward > remainingToQuota)
                 {
-                    musicReward = remainingToQuota;
+                    moneyReward = remainingToQuota;
                 }
 
                 // Skipped when the capped reward is zero or negative.
-                if (musicReward > BigNumber.Zero)
+                if (moneyReward > BigNumber.Zero)
                 {
-                    money.TryChangeBalance(musicReward, null, ChangeType.Reward);
+                    money.TryChangeBalance(moneyReward, null, ChangeType.Reward);
                 }
 
                 ElroZa.Log.LogInfo(
                     $"Awarded {RuntimeConfig.TicketsPerPart} tickets and " +
-                    $"{musicReward} quota progress.");
+                    $"{moneyReward} quota progress.");
             }
             catch (Exception ex)
             {
